@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace TalroLin.Agent.Views;
+
+public partial class GuestsView : UserControl
+{
+    /// <summary>
+    /// Loads the compiled AXAML; this view expects a MainViewModel as DataContext.
+    /// </summary>
+    public GuestsView() => InitializeComponent();
+}
