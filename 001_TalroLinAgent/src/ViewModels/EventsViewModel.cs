@@ -46,12 +46,12 @@ public partial class EventsViewModel : PageViewModel
     [RelayCommand]
     private async Task CreateAsync()
     {
-        if (string.IsNullOrWhiteSpace(NewName)) { SetMessage("Give the event a name.", error: false); return; }
+        if (string.IsNullOrWhiteSpace(NewName)) { SetMessage("Give the event a name.", isError: false); return; }
         IsBusy = true;
         var ev = await Ctx.Api.CreateEventAsync(new CreateEventRequest(NewName.Trim(), null, NewFullGallery, NewAllowGuestUploads));
         IsBusy = false;
-        if (ev is null) { SetMessage("Could not create the event.", error: true); return; }
-        SetMessage($"Created \"{ev.Name}\".", error: false);
+        if (ev is null) { SetMessage("Could not create the event.", isError: true); return; }
+        SetMessage($"Created \"{ev.Name}\".", isError: false);
         // Cleared only after a successful create, so a failed attempt keeps the typed name.
         NewName = "";
         await LoadAsync();
@@ -60,14 +60,14 @@ public partial class EventsViewModel : PageViewModel
     [RelayCommand]
     private async Task GoLiveAsync()
     {
-        if (Selected is null) { SetMessage("Pick an event first.", error: false); return; }
+        if (Selected is null) { SetMessage("Pick an event first.", isError: false); return; }
         // Anything not Live, including Draft and unrecognised statuses, goes Live, matching the
         // label's fallback.
         var next = Selected.Status == "Live" ? "Archived" : "Live";
         // Captured before reloading, since LoadAsync replaces Selected.
         var name = Selected.Name;
         var ok = await Ctx.Api.SetStatusAsync(Selected.Id, next);
-        if (ok) { await LoadAsync(); SetMessage($"\"{name}\" is now {next}.", error: false); }
-        else SetMessage("Could not change the status.", error: true);
+        if (ok) { await LoadAsync(); SetMessage($"\"{name}\" is now {next}.", isError: false); }
+        else SetMessage("Could not change the status.", isError: true);
     }
 }

@@ -1,0 +1,3 @@
+namespace TalroLin.Contracts;
+
+public enum EventStatus { Ready }
