@@ -150,7 +150,11 @@ public sealed class StubState(string accountName)
             {
                 var slug = string.Join('-', new string(name.ToLowerInvariant().Select(c => char.IsAsciiLetterOrDigit(c) ? c : ' ').ToArray())
                     .Split(' ', StringSplitOptions.RemoveEmptyEntries));
-                ev = new Event(Guid.NewGuid(), name, slug, req.Date, "Live");
+                // The id comes from the name, the date and how many such events there are, so the same
+                // event created again after a restart has its old id, and photos that the agent kept
+                // queued for it can still go up.
+                var key = $"{name.ToLowerInvariant()}|{req.Date}|{_events.Count(e => e.Date == req.Date && string.Equals(e.Name, name, StringComparison.OrdinalIgnoreCase))}";
+                ev = new Event(new Guid(SHA256.HashData(Encoding.UTF8.GetBytes(key))[..16]), name, slug, req.Date, "Live");
                 _events.Insert(0, ev);
             }
             return ToDto(ev);

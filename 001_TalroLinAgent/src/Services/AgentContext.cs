@@ -148,6 +148,8 @@ public sealed class AgentContext : IDisposable
         Settings.DeviceToken = response.DeviceToken;
         Settings.AccountName = response.AccountName;
         Settings.Save();
+        // Pairing again after an unpair picks syncing up where it left off.
+        ResumeIfConfigured();
         PairingChanged?.Invoke();
     }
 
