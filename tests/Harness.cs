@@ -3,6 +3,7 @@ using Avalonia.Headless;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
+using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using TalroLin.Agent;
 using TalroLin.Agent.ViewModels;
@@ -33,9 +34,11 @@ public sealed class Stub : IAsyncDisposable
     public string Url { get; }
     public StubState State { get; }
 
-    public static async Task<Stub> StartAsync(string url = "http://127.0.0.1:0")
+    /// <param name="use">A middleware that runs before each route, for a test that holds back an answer.</param>
+    public static async Task<Stub> StartAsync(string url = "http://127.0.0.1:0", Func<HttpContext, RequestDelegate, Task>? use = null)
     {
         var app = StubServer.Create(["--urls", url]);
+        if (use is not null) app.Use(use);
         await app.StartAsync();
         var bound = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
         Environment.SetEnvironmentVariable("TALROLIN_SERVER", bound);

@@ -71,4 +71,37 @@ public class PhotosTests
         Assert.True(page.Photos[0].IsSelected);
         shell.Ctx.Dispose();
     }
+
+    [AvaloniaFact]
+    public async Task Switching_back_keeps_the_selected_events_photos_when_the_earlier_answer_comes_last()
+    {
+        Harness.FreshConfig();
+        string? heldPath = null;
+        var release = new TaskCompletionSource();
+        var served = new TaskCompletionSource();
+        await using var stub = await Stub.StartAsync(use: async (http, next) =>
+        {
+            if (http.Request.Path != heldPath) { await next(http); return; }
+            await release.Task;
+            await next(http);
+            served.SetResult();
+        });
+        var (shell, page, _) = await PhotosPageAsync(stub, 1);
+        var first = page.SelectedEvent!;
+        var firstPhotos = page.Photos.Select(p => p.Id).ToList();
+        var other = stub.State.CreateEvent(new CreateEventRequest("Party", null, false, true));
+        stub.State.AddPhoto(other.Id, "other", Harness.Jpeg(99), "image/jpeg");
+        heldPath = $"/api/agent/events/{other.Id}/photos";
+
+        page.SelectedEvent = other;
+        page.SelectedEvent = first;
+        await Harness.Until(() => !page.IsBusy);
+        release.SetResult();
+        await served.Task;
+        await Task.Delay(500);
+
+        Assert.Equal(first, page.SelectedEvent);
+        Assert.Equal(firstPhotos, page.Photos.Select(p => p.Id));
+        shell.Ctx.Dispose();
+    }
 }

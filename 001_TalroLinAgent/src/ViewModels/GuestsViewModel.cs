@@ -34,7 +34,10 @@ public partial class GuestsViewModel : PageViewModel
         // With no event the list is emptied and the busy flag and message are left untouched.
         if (SelectedEvent is null) { Guests.Clear(); return; }
         IsBusy = true;
-        var list = await Ctx.Api.GetGuestsAsync(SelectedEvent.Id);
+        var ev = SelectedEvent;
+        var list = await Ctx.Api.GetGuestsAsync(ev.Id);
+        // Another event was picked while this answer was on its way; that event's own load fills the list.
+        if (ev != SelectedEvent) { IsBusy = false; return; }
         // The whole collection is replaced rather than filled, so the generated property change
         // tells the view to rebind.
         Guests = new ObservableCollection<GuestDto>(list);

@@ -73,13 +73,16 @@ public partial class PhotosViewModel : PageViewModel
 
         IsBusy = true;
         IsConfirmingDelete = false;
-        var dtos = await Ctx.Api.GetPhotosAsync(SelectedEvent.Id);
-        var refreshing = _shownEventId == SelectedEvent.Id;
+        var ev = SelectedEvent;
+        var dtos = await Ctx.Api.GetPhotosAsync(ev.Id);
+        // Another event was picked while this answer was on its way; that event's own load fills the grid.
+        if (ev != SelectedEvent) { IsBusy = false; return; }
+        var refreshing = _shownEventId == ev.Id;
         // On a refresh of the same event, keep at least as many photos as are shown now, so the
         // grid does not shrink back to one page and lose the scroll position. Example: 600 shown
         // gives a page of 600; a new event gets 200.
         var pageSize = refreshing ? Math.Max(PageSize, Photos.Count) : PageSize;
-        _shownEventId = SelectedEvent.Id;
+        _shownEventId = ev.Id;
 
         // rebuild the full ordered list, reusing the PhotoItem and its decoded thumbnail for every photo still present
         var old2 = new Dictionary<Guid, PhotoItem>();
