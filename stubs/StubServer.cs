@@ -144,8 +144,8 @@ public sealed class StubState(string accountName)
         lock (_gate)
         {
             var name = req.Name.Trim();
-            var ev = _events.FirstOrDefault(e => e.Status != "Archived" && e.Date == req.Date
-                && string.Equals(e.Name, name, StringComparison.OrdinalIgnoreCase));
+            bool Same(Event e) => e.Date == req.Date && string.Equals(e.Name, name, StringComparison.OrdinalIgnoreCase);
+            var ev = _events.FirstOrDefault(e => e.Status != "Archived" && Same(e));
             if (ev is null)
             {
                 var slug = string.Join('-', new string(name.ToLowerInvariant().Select(c => char.IsAsciiLetterOrDigit(c) ? c : ' ').ToArray())
@@ -153,7 +153,7 @@ public sealed class StubState(string accountName)
                 // The id comes from the name, the date and how many such events there are, so the same
                 // event created again after a restart has its old id, and photos that the agent kept
                 // queued for it can still go up.
-                var key = $"{name.ToLowerInvariant()}|{req.Date}|{_events.Count(e => e.Date == req.Date && string.Equals(e.Name, name, StringComparison.OrdinalIgnoreCase))}";
+                var key = $"{name.ToLowerInvariant()}|{req.Date}|{_events.Count(Same)}";
                 ev = new Event(new Guid(SHA256.HashData(Encoding.UTF8.GetBytes(key))[..16]), name, slug, req.Date, "Live");
                 _events.Insert(0, ev);
             }
