@@ -81,8 +81,9 @@ public class SyncTests
         shell = new MainViewModel();
         Assert.True(shell.Ctx.IsSyncing);
         Assert.Equal(ev.Id, shell.Ctx.SyncEvent?.Id);
-        await Harness.Until(() => stub.State.Photos(ev.Id)!.Count == 2);
-        Assert.Equal(new QueueStats(0, 2, 0, 0), shell.Ctx.Queue.Stats());
+        // The queue records Done only once the server's answer is back, so it is waited on, not the server.
+        await Harness.Until(() => shell.Ctx.Queue.Stats() == new QueueStats(0, 2, 0, 0));
+        Assert.Equal(2, stub.State.Photos(ev.Id)!.Count);
         shell.Ctx.Dispose();
     }
 
