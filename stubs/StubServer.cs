@@ -1,5 +1,5 @@
 // A stand-in for the TalroLin website's agent API, which can't be had here: it answers the routes
-// that 001_TalroLinAgent/src/Services/TalroLinApi.cs calls, plus the one route a guest's join needs,
+// that TalroLinAgent/src/Services/TalroLinApi.cs calls, plus the one route a guest's join needs,
 // and keeps everything in memory. A restart forgets every device, which is how a revoked device is
 // tried. Face matching is not rebuilt: the dashboard's face and match counts come from the guests.
 using System.Security.Cryptography;
