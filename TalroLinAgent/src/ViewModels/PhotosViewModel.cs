@@ -85,8 +85,8 @@ public partial class PhotosViewModel : PageViewModel
         _shownEventId = ev.Id;
 
         // rebuild the full ordered list, reusing the PhotoItem and its decoded thumbnail for every photo still present
-        var old2 = new Dictionary<Guid, PhotoItem>();
-        foreach (var p in _all) { p.PropertyChanged -= OnPhotoPropertyChanged; old2[p.Id] = p; }
+        var oldById = new Dictionary<Guid, PhotoItem>();
+        foreach (var p in _all) { p.PropertyChanged -= OnPhotoPropertyChanged; oldById[p.Id] = p; }
         var fresh = new List<PhotoItem>(dtos.Count);
         foreach (var d in dtos)
         {
@@ -94,13 +94,13 @@ public partial class PhotosViewModel : PageViewModel
             // A kept photo carries over its decoded thumbnail and its tick, so a refresh neither
             // refetches images nor loses the selection. The new item is subscribed below only
             // after this copy, so copying IsSelected does not trigger a recount per photo.
-            if (old2.Remove(d.Id, out var prev)) { item.Image = prev.Image; item.IsSelected = prev.IsSelected; }
+            if (oldById.Remove(d.Id, out var prev)) { item.Image = prev.Image; item.IsSelected = prev.IsSelected; }
             item.PropertyChanged += OnPhotoPropertyChanged;
             fresh.Add(item);
         }
         // Whatever is left in the map was not in the site's list, so nothing references these
         // items any more and their bitmaps can be freed.
-        foreach (var gone in old2.Values) gone.Image?.Dispose();   // removed photos free their decoded memory
+        foreach (var gone in oldById.Values) gone.Image?.Dispose();   // removed photos free their decoded memory
         _all = fresh;
         Photos = new ObservableCollection<PhotoItem>(_all.Take(pageSize));
         HasMore = _all.Count > Photos.Count;
