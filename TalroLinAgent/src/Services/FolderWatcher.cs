@@ -83,11 +83,11 @@ public sealed class FolderWatcher : IDisposable
         };
 
         _settleTimer = new Timer(_ => PromoteSettled(gen), null,
-            (int)TimeSpan.FromSeconds(1).TotalMilliseconds,
-            (int)TimeSpan.FromSeconds(1).TotalMilliseconds);
+            TimeSpan.FromSeconds(1),
+            TimeSpan.FromSeconds(1));
         // A zero due time means the first full scan runs at once, picking up files that were
         // already there before watching began.
-        _rescanTimer = new Timer(_ => Rescan(gen), null, 0, (int)RescanEvery.TotalMilliseconds);
+        _rescanTimer = new Timer(_ => Rescan(gen), null, TimeSpan.Zero, RescanEvery);
 
         _log($"Watching {folder}");
     }

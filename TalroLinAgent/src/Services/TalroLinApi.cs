@@ -252,7 +252,7 @@ public class TalroLinApi
             // 408/429/5xx are "try again later" conditions; anything else means retrying the
             // same file will produce the same 4xx, so it would wedge the queue forever.
             if (response.StatusCode is HttpStatusCode.RequestTimeout or HttpStatusCode.TooManyRequests
-                || (int)response.StatusCode >= 500)
+                || response.StatusCode >= HttpStatusCode.InternalServerError)
             {
                 throw new TransientUploadException($"Server said {(int)response.StatusCode}");
             }
