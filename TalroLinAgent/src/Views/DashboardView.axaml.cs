@@ -29,11 +29,11 @@ internal sealed class StatusToBrushConverter : IValueConverter
             // fallback.
             if (Application.Current?.TryGetResource("DuGoldBold", null, out var found) == true && found is IBrush brush)
                 return brush;
-            return new SolidColorBrush(Avalonia.Media.Color.Parse("#E2A9BE"));
+            return new SolidColorBrush(Color.Parse("#E2A9BE"));
         }
         if (Application.Current?.TryGetResource("DuEmerald", null, out var f) == true && f is IBrush b)
             return b;
-        return new SolidColorBrush(Avalonia.Media.Color.Parse("#5CB58F"));
+        return new SolidColorBrush(Color.Parse("#5CB58F"));
     }
     public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
         => throw new NotSupportedException();

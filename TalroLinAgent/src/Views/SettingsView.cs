@@ -1,7 +1,8 @@
+using Avalonia.Controls;
+
 namespace TalroLin.Agent.Views;
 
-
-public partial class SettingsView : global::Avalonia.Controls.UserControl
+public partial class SettingsView : UserControl
 {
     /// <summary>
     /// Loads SettingsView.axaml; bindings are compiled against SettingsViewModel.
